@@ -1,0 +1,8 @@
+namespace DalvaRo.Licensing;
+
+public interface IProtectedVault
+{
+    byte[] Read();
+    void Write(byte[] data);
+    void Forget();
+}
