@@ -2,7 +2,7 @@ namespace DalvaRo.Licensing;
 
 public interface IProtectedVault
 {
-    byte[] Read();
+    byte[]? Read();
     void Write(byte[] data);
     void Forget();
 }
