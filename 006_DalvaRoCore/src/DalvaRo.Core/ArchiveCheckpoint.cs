@@ -21,7 +21,7 @@ public static class ArchiveCheckpoint
         var root = Path.GetFullPath(destination);
         if (!string.Equals(root.TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(previous.ArchiveRoot).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Continue this transfer in its original archive folder.");
-        ArchivePaths.AssertInside(Path.Combine(root, ".adl-sync", "manifests"), previous.ManifestPath);
+        ArchivePaths.AssertInside(Path.Combine(root, ".zalderen-sync", "manifests"), previous.ManifestPath);
         ArchivePaths.RejectReparsePoints(root);
 
         var history = await ArchiveEngine.HistoryAsync(root, ct);

@@ -11,4 +11,8 @@ public sealed record BackupManifest(
     List<BackupFile> Files,
     List<BackupIssue> Issues);
 
-public sealed record BackupIssue(string Path, string Detail);
+public sealed record BackupIssue(string Path, string Detail)
+{
+    [JsonIgnore] public string Category => Path;
+    [JsonIgnore] public string Message => Detail;
+}

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DalvaRo.Core;
 
 public sealed record BackupItem(
@@ -7,7 +9,12 @@ public sealed record BackupItem(
     long Size,
     string Identity,
     DateTimeOffset? Modified,
-    string? ExpectedSha256 = null);
+    string? ExpectedSha256 = null)
+{
+    [JsonIgnore] public string Path => Source;
+    [JsonIgnore] public string SizeLabel => MediaTypes.SizeLabel(Size);
+    [JsonIgnore] public string ModifiedLabel => Modified?.ToLocalTime().ToString("g") ?? "";
+}
 
 public sealed record BackupInventory(IReadOnlyList<BackupItem> Items, IReadOnlyList<string> Warnings);
 

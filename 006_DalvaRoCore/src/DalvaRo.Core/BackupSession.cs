@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DalvaRo.Core;
 
 public sealed record BackupFile(
@@ -6,4 +8,9 @@ public sealed record BackupFile(
     BackupCategory Category,
     long Size,
     string Sha256,
-    DateTimeOffset? Modified);
+    DateTimeOffset? Modified)
+{
+    [JsonIgnore] public string Path => RelativePath;
+    [JsonIgnore] public string SizeLabel => MediaTypes.SizeLabel(Size);
+    [JsonIgnore] public string ModifiedLabel => Modified?.ToLocalTime().ToString("g") ?? "";
+}

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Serialization;
 
 namespace DalvaRo.Core;
 
@@ -12,6 +13,7 @@ public record MediaFile(
     string Kind)
 {
     public string Name => RemotePath[(RemotePath.LastIndexOf('/') + 1)..];
+    [JsonIgnore] public string SizeLabel => MediaTypes.SizeLabel(Size);
 
     /// <summary>Stable identity on the phone: short hash of the full path.</summary>
     public string Id => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(RemotePath)))[..12];

@@ -6,5 +6,9 @@ namespace DalvaRo.Core;
 public record MoveResult(
     MoveOutcome Outcome,
     ArchiveSession? Session,
-    ScanResult Remaining,
-    IReadOnlyList<string> Warnings);
+    ScanResult? Remaining = null,
+    IReadOnlyList<string>? warnings = null)
+{
+    public IReadOnlyList<string> Warnings { get; init; } = warnings ?? [];
+    private IReadOnlyList<string>? warnings => Warnings;
+}

@@ -473,7 +473,7 @@ public sealed class ArchiveEngine
     catch (Exception ex)
     {
       throw new ArchivePersistenceException(
-        $"Could not save the archive checkpoint. No source will be removed. {ex.Message}", ex);
+        session, Path.Combine(manifests, session.Id + ".json.tmp"), ex);
     }
   }
 
