@@ -18,6 +18,11 @@ public sealed class TransferViewModel : Observable
     private DateTimeOffset started, ended, lastActivity, stepStarted;
     private string stepIdentity = "";
     private double bytesPerSecond;
+    public TransferViewModel(TimeProvider? time)
+    {
+        this.time = time ?? TimeProvider.System;
+        snapshot = new(MovePhase.Discover, 0, "", 0, 0, 0, 0, 0);
+    }
     public bool ShowSuccess => showSuccess;
     public int CompletionSequence => completionSequence;
     public bool TryConsumeCompletion()

@@ -1,4 +1,5 @@
 using DalvaRo.Core;
+using System.IO;
 using System.Text.Json;
 
 namespace DalvaRo.Desktop;

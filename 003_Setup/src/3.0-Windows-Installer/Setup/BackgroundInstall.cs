@@ -40,7 +40,7 @@ internal static class BackgroundInstall
             if (!Path.GetFullPath(Environment.ProcessPath!).Equals(
                     Path.GetFullPath(expectedInstaller), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The background installer must run from the verified update cache.");
-            await UpdateCatalog.VerifyFileAsync(expectedInstaller, release);
+            await UpdateCatalog.VerifyFileAsync(expectedInstaller, release, CancellationToken.None);
             await Task.Run(() => WindowsPublisher.Verify(expectedInstaller, signing.Publisher));
             UpdateCatalog.RejectLinks(layout.ManifestPath);
             UpdateCatalog.RejectLinks(layout.ApplicationPath);
@@ -50,7 +50,7 @@ internal static class BackgroundInstall
             if (!Path.GetFullPath(installed.ApplicationPath).Equals(
                     Path.GetFullPath(layout.ApplicationPath), StringComparison.OrdinalIgnoreCase) ||
                 UpdateCatalog.ParseVersion(installed.Version) >= UpdateCatalog.ParseVersion(release.Version) ||
-                await InstallEngine.HashAsync(layout.ApplicationPath) != installed.ApplicationSha256)
+                await InstallEngine.HashAsync(layout.ApplicationPath, CancellationToken.None) != installed.ApplicationSha256)
                 throw new InvalidDataException("The installed application could not be verified for updating.");
 
             using var parent = Process.GetProcessById(ticket.ParentId);
