@@ -39,7 +39,6 @@ public sealed class MediaDevice : IDisposable
 
     public string DeviceId => @"\\?\standin#" + FriendlyName;
     public string FriendlyName { get; }
-    public string Description => "Device stand-in";
     public string Manufacturer => "Stand-in";
     public string Model => FriendlyName;
     public string SerialNumber => FriendlyName;
@@ -78,7 +77,6 @@ public sealed class MediaDevice : IDisposable
     }
 
     public bool DirectoryExists(string path) => Directory.Exists(Local(path));
-    public bool FileExists(string path) => File.Exists(Local(path));
     public void CreateDirectory(string path) => Directory.CreateDirectory(Local(path));
     public void DeleteFile(string path)
     {
@@ -117,7 +115,6 @@ public sealed class MediaDriveInfo
 {
     internal MediaDriveInfo(MediaDirectoryInfo root)
     {
-        RootDirectory = root;
         Name = root.FullName;
         var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root.Local))!);
         TotalSize = drive.TotalSize;
@@ -125,7 +122,6 @@ public sealed class MediaDriveInfo
     }
 
     public string Name { get; }
-    public MediaDirectoryInfo RootDirectory { get; }
     public long TotalSize { get; }
     public long AvailableFreeSpace { get; }
 }
