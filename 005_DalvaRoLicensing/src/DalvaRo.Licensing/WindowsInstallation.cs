@@ -18,8 +18,8 @@ public static class WindowsInstallation
             if (new FileInfo(manifestPath).Length > 16_384) throw new InvalidDataException("The installed application record is invalid.");
             using var document = JsonDocument.Parse(await File.ReadAllTextAsync(manifestPath, ct));
             var root = document.RootElement;
-            var first = root.TryGetProperty("FirstInstalledAt", out var explicitFirst) && explicitFirst.ValueKind == JsonValueKind.String
-                ? explicitFirst : root.GetProperty("InstalledAt");
+            var first = root.TryGetProperty("firstInstalledAt", out var explicitFirst) && explicitFirst.ValueKind == JsonValueKind.String
+                ? explicitFirst : root.GetProperty("installedAt");
             if (first.TryGetDateTimeOffset(out var parsed) && parsed <= firstInstalledAt && parsed >= DateTimeOffset.UnixEpoch) firstInstalledAt = parsed;
         }
         await client.RecordInstallationAsync("installed", version, firstInstalledAt, ct);

@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using DalvaRo.Licensing;
 using DalvaRo.Setup;
+using DalvaRo.Tests.Licensing;
 
 namespace DalvaRo.Tests.Setup;
 
@@ -48,6 +50,20 @@ public sealed class InstallEngineTests : IDisposable
         Assert.Equal(firstInstalledAt, Manifest().GetProperty("firstInstalledAt").GetDateTimeOffset());
         Assert.True(update.Application.InstalledAt > firstInstalledAt);
         Assert.False(File.Exists(Layout.ApplicationPath + ".previous"));
+    }
+
+    [Fact]
+    public async Task Licence_records_the_installed_event_at_the_manifest_first_installed_time()
+    {
+        await Install("MZ app"u8.ToArray(), Installer());
+        var vault = new MemoryVault();
+        using var client = Licensing.Licensing.Client(vault, new RefusingService(null));
+
+        await WindowsInstallation.EnsureFirstEventAsync(client, Layout.ManifestPath, "3.0.0", default);
+
+        var installed = Assert.Single(vault.Activation.Events!);
+        Assert.Equal("installed", installed.Kind);
+        Assert.Equal(Manifest().GetProperty("firstInstalledAt").GetDateTimeOffset().ToUnixTimeMilliseconds(), installed.At);
     }
 
     [Fact]
