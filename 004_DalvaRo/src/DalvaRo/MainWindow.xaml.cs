@@ -581,10 +581,16 @@ public partial class MainWindow : Window
                     var target = FileTransfer(mtp);
                     var files = ChosenFiles();
                     var stage = Path.Combine(AppSettings.DataDirectory, "Restore", Guid.NewGuid().ToString("N"));
-                    await BackupVault.RestoreAsync(OpenedFolder(), password, files, stage, progress, cts.Token);
-                    var remote = await MtpBackupSource.RestoreToPhoneAsync(target, target, stage, files, progress, cts.Token);
-                    Directory.Delete(stage, true);
-                    BackupPanel.Status("Restored and verified on the device.", remote);
+                    try
+                    {
+                        await BackupVault.RestoreAsync(OpenedFolder(), password, files, stage, progress, cts.Token);
+                        var remote = await MtpBackupSource.RestoreToPhoneAsync(target, target, stage, files, progress, cts.Token);
+                        BackupPanel.Status("Restored and verified on the device.", remote);
+                    }
+                    finally
+                    {
+                        if (Directory.Exists(stage)) Directory.Delete(stage, true);
+                    }
                     break;
                 case "helper":
                     await SendHelperAsync(FileTransfer(mtp), cts.Token);
