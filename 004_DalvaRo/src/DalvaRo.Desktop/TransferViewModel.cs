@@ -120,8 +120,8 @@ public sealed class TransferViewModel : Observable
     public string ConnectionLabel { get; private set; } = "";
     public string ScanColor => ColorFor(0);
     public string ArchiveColor => ColorFor(1);
-    public string CleanColor => ColorFor(2);
-    public string FinishColor => ColorFor(3);
+    public string CleanColor => ColorFor(3);
+    public string FinishColor => ColorFor(4);
     private string ColorFor(int step) => (Running ? snapshot.Phase : lastPhase) >= (MovePhase)step ? "#A9C7FF" : "#71839F";
 
     public void Start(SamsungFormFactor form = SamsungFormFactor.Unknown, bool copiesOnly = false)

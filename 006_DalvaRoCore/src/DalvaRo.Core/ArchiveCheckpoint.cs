@@ -28,7 +28,7 @@ public static class ArchiveCheckpoint
         var candidates = new[] { previous }.Concat(history)
             .Where(s => s.Device.Serial == previous.Device.Serial
                 && s.Device.Transport == previous.Device.Transport
-                && string.Equals(Path.GetFullPath(s.ArchiveRoot), root, StringComparison.OrdinalIgnoreCase))
+                && string.Equals(Path.GetFullPath(s.ArchiveRoot).TrimEnd(Path.DirectorySeparatorChar), root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             .SelectMany(s => s.Entries)
             .Where(HasVerifiedCopy)
             .GroupBy(e => e.File.RemotePath, StringComparer.Ordinal)

@@ -46,9 +46,10 @@ public sealed class MoveAllTests : CoreTest
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Continue_after_stop_carries_verified_copies_forward_and_finishes_the_move(bool localCopyLost)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task Continue_after_stop_carries_verified_copies_forward_and_finishes_the_move(bool localCopyLost, bool trailingSeparator)
     {
         foreach (var name in new[] { "a.jpg", "b.jpg", "c.jpg" }) Phone.Put(Camera + name, name);
         var service = new MoveAllService(Engine);
@@ -65,13 +66,14 @@ public sealed class MoveAllTests : CoreTest
         var copied = Assert.Single(saved.Entries, e => e.State == EntryState.Verified);
         if (localCopyLost) File.Delete(copied.LocalPath!);
         var reports = new List<MoveProgress>();
-        var result = await service.ResumeAsync(Storage, saved, Root, new InlineProgress<MoveProgress>(reports.Add), None);
+        var result = await service.ResumeAsync(Storage, saved, trailingSeparator ? Root + Path.DirectorySeparatorChar : Root, new InlineProgress<MoveProgress>(reports.Add), None);
 
         Assert.Equal(MoveOutcome.Success, result.Outcome);
         Assert.Equal(saved.Id, result.Session!.Id);
         Assert.All(result.Session.Entries, e => Assert.Equal(EntryState.Removed, e.State));
         Assert.Equal([Private], Phone.Paths);
         Assert.Equal(localCopyLost ? 0 : 1, reports.Where(p => p.Phase == MovePhase.Archive).Max(p => p.Reused));
+        Assert.Equal(reports.Select(p => p.Phase).Order(), reports.Select(p => p.Phase));
         Assert.Equal("a.jpg", File.ReadAllText(Entry(result.Session, Camera + "a.jpg").LocalPath!));
     }
 

@@ -13,13 +13,13 @@ public enum MoveOutcome
 }
 
 /// <summary>Stage of a move. TransferViewModel.ColorFor lights its scan, archive, clean and finish
-/// steps for phases at or beyond 0, 1, 2 and 3.</summary>
+/// steps for phases at or beyond 0, 1, 3 and 4.</summary>
 public enum MovePhase
 {
     Restore = -1,
     Discover = 0,
     Archive = 1,
-    Verify = 4, Validate = Verify,
-    Cleanup = 2, Clean = Cleanup,
-    Finish = 3
+    Verify = 2, Validate = Verify,
+    Cleanup = 3, Clean = Cleanup,
+    Finish = 4
 }
