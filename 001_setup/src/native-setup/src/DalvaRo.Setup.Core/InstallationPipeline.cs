@@ -170,7 +170,7 @@ public static class Paths
             ct.ThrowIfCancellationRequested();
             string name = entry.FullName.Replace('\\', '/');
             if (!name.StartsWith("platform-tools/", StringComparison.Ordinal) || name.Contains('\0')) throw new IOException("Unexpected USB tools archive layout.");
-            if (((int)entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new IOException("Linked archive entries are not permitted.");
+            if ((entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new IOException("Linked archive entries are not permitted.");
             total = checked(total + entry.Length);
             if (total > 512L * 1024 * 1024) throw new IOException("The USB tools archive is larger than expected.");
             string output = Path.GetFullPath(Path.Combine(destination, name.Replace('/', Path.DirectorySeparatorChar)));
