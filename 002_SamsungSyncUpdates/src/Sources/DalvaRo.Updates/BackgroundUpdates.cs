@@ -78,7 +78,7 @@ public sealed class BackgroundUpdates(string profile, UpdateProduct product, Ver
             using HttpResponseMessage response = await http.GetAsync(product.Feed, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             if (response.StatusCode == HttpStatusCode.NotFound) { Report(new UpdateStatus("current", "No newer release is published.")); return; }
             response.EnsureSuccessStatusCode();
-            string candidate = Encoding.UTF8.GetString(await ReadBounded(response.Content, 512 * 1024, deadline.Token));
+            string candidate = Encoding.UTF8.GetString(await ReadBounded(response.Content, UpdateCatalog.MaximumEnvelope, deadline.Token));
             NativeRelease parsed = UpdateCatalog.Verify(candidate, signing.PublicKey, product, current);
             if (UpdateCatalog.ParseVersion(parsed.Version) == current) { Report(new UpdateStatus("current", "Samsung Sync is up to date.")); return; }
             if (Available != null && UpdateCatalog.ParseVersion(parsed.Version) < UpdateCatalog.ParseVersion(Available.Version)) throw new InvalidDataException("The update server returned a stale release.");
