@@ -24,7 +24,7 @@ internal static class BackgroundInstall
             if (!name.StartsWith("handoff-", StringComparison.Ordinal) ||
                 !name.EndsWith(".json", StringComparison.Ordinal) ||
                 !Guid.TryParseExact(name[8..^5], "N", out _) ||
-                new FileInfo(ticketPath).Length > 512L * 1024 + 16 * 1024)
+                new FileInfo(ticketPath).Length > UpdateCatalog.MaximumEnvelope + 16 * 1024)
                 throw new InvalidDataException("Invalid update handoff.");
             var json = await File.ReadAllTextAsync(ticketPath);
             ticket = JsonSerializer.Deserialize<UpdateHandoff>(json, UpdateCatalog.Json)

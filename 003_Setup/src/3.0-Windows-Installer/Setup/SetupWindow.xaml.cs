@@ -84,7 +84,7 @@ public partial class SetupWindow : Window
         if (InstallButton is not null) InstallButton.IsEnabled = !busy && LicenseBox.IsChecked == true;
     }
 
-    private void Terms_Click(object sender, RoutedEventArgs e) => Open("https://developer.android.com/tools/releases/platform-tools");
+    private void Terms_Click(object sender, RoutedEventArgs e) => Open(OfficialUsbToolsInstaller.LicenseUrl);
 
     private async void Install_Click(object sender, RoutedEventArgs e)
     {
