@@ -238,11 +238,8 @@ public sealed class WindowsMtpConnection : IMtpConnection, IMtpSessionRecovery, 
     }
 
     /// <summary>Reserializes consecutive pull requests for one open stream.</summary>
-    sealed class WorkerReadStream(MtpWorkerClient worker, string connection, Action release) : Stream
+    sealed class WorkerReadStream(MtpWorkerClient worker, string connectionId, Action releaseConnection) : Stream
     {
-        MtpWorkerClient blocking = worker;
-        string connectionId = connection;
-        Action releaseConnection = release;
         bool disposed;
 
         public override bool CanRead => !disposed;
@@ -270,7 +267,7 @@ public sealed class WindowsMtpConnection : IMtpConnection, IMtpSessionRecovery, 
             }
             if (count == 0) { return 0; }
             var chunk = Math.Min(count, 65536);
-            var data = await blocking.CallAsync<byte[]>(new("read", connectionId, null, chunk), ct).ConfigureAwait(false);
+            var data = await worker.CallAsync<byte[]>(new("read", connectionId, null, chunk), ct).ConfigureAwait(false);
             if (data.Length > count) { throw new IOException("Windows returned too much USB data."); }
             Array.Copy(data, 0, buffer, offset, data.Length);
             return data.Length;
@@ -281,7 +278,7 @@ public sealed class WindowsMtpConnection : IMtpConnection, IMtpSessionRecovery, 
             ObjectDisposedException.ThrowIf(disposed, this);
             if (destination.Length == 0) { return 0; }
             var chunk = Math.Min(destination.Length, 65536);
-            var data = await blocking.CallAsync<byte[]>(new("read", connectionId, null, chunk), ct).ConfigureAwait(false);
+            var data = await worker.CallAsync<byte[]>(new("read", connectionId, null, chunk), ct).ConfigureAwait(false);
             if (data.Length > destination.Length) { throw new IOException("Windows returned too much USB data."); }
             data.CopyTo(destination);
             return data.Length;
@@ -293,7 +290,7 @@ public sealed class WindowsMtpConnection : IMtpConnection, IMtpSessionRecovery, 
             disposed = true;
             try
             {
-                await blocking.CallAsync<bool>(new("close-read", connectionId, null, 0), default).ConfigureAwait(false);
+                await worker.CallAsync<bool>(new("close-read", connectionId, null, 0), default).ConfigureAwait(false);
             }
             finally
             {
