@@ -35,7 +35,7 @@ public static class Licensing
     /// <summary>The configuration the apps embed, read the way they read it.</summary>
     public static LicenseConfiguration ShippedConfiguration([CallerFilePath] string here = "") =>
         CommerceJson.Read<LicenseConfiguration>(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(here)!,
-            "../../../005_DalvaRoLicensing/SamsungSync.LicenseService.json")));
+            "../../../src/DalvaRo.Licensing/SamsungSync.LicenseService.json")));
 
     public static LicenseClient Client(MemoryVault vault, RefusingService service) =>
         new(ShippedConfiguration(), vault, service);
