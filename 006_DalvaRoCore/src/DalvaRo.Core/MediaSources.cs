@@ -109,9 +109,9 @@ public sealed class MtpPhoneStorage(IMtpConnection connection, IProgress<string>
     private async Task<MtpObject> CheckedAsync(string path, CancellationToken ct)
     {
         if (!scanned.TryGetValue(path, out var known) || MediaTypes.Kind(path) is null || Excluded(path)) throw new IOException("This file is outside the scanned media inventory.");
-        var object_ = await current.FileAsync(path, ct);
-        if (object_.IsDirectory || object_.IsLink || object_.Path != path || object_.ObjectId != known.ObjectId) throw new IOException("The device object changed after scanning. Rescan before transferring or removing it.");
-        return object_;
+        var live = await current.FileAsync(path, ct);
+        if (live.IsDirectory || live.IsLink || live.Path != path || live.ObjectId != known.ObjectId) throw new IOException("The device object changed after scanning. Rescan before transferring or removing it.");
+        return live;
     }
     private static bool SameMetadata(MtpObject a, MtpObject b) => a.ObjectId == b.ObjectId && a.Path == b.Path && a.Size == b.Size && a.Modified == b.Modified && !b.IsDirectory && !b.IsLink;
     private static async Task<T> Protect<T>(Func<Task<T>> work)

@@ -23,8 +23,8 @@ public sealed class MtpBackupSource(IMtpConnection connection,IProgress<string>?
  public async Task<BackupInventory> ScanAsync(CancellationToken ct)
  {
   inventory.Clear();var result=new List<BackupItem>();var warnings=new List<string>();var queue=new Queue<(string Path,int Depth)>();var seen=new HashSet<string>(StringComparer.Ordinal);
-  var startupFolders=(await connection.ChildrenAsync("/",ct)).Where(root=>root.IsDirectory&&!root.IsLink&&MtpPhoneStorage.IsDirectChild("/",root.Path));
-  foreach(var folder in startupFolders)queue.Enqueue((folder.Path,0));
+  var rootFolders=(await connection.ChildrenAsync("/",ct)).Where(root=>root.IsDirectory&&!root.IsLink&&MtpPhoneStorage.IsDirectChild("/",root.Path));
+  foreach(var folder in rootFolders)queue.Enqueue((folder.Path,0));
   if(queue.Count==0)throw new PhoneStorageAccessException("Unlock your Samsung and allow USB File transfer to access exported backups and shared files.");
   while(queue.TryDequeue(out var folder))
   {
