@@ -13,7 +13,7 @@ public enum MoveOutcome
 }
 
 /// <summary>Stage of a move. TransferViewModel.ColorFor lights its scan, archive, clean and finish
-/// steps for phases at or beyond 0, 1, 3 and 4.</summary>
+/// steps for phases at or beyond Discover, Archive, Cleanup and Finish.</summary>
 public enum MovePhase
 {
     Restore = -1,

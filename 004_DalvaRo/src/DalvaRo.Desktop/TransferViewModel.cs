@@ -118,11 +118,11 @@ public sealed class TransferViewModel : Observable
         _ => "TRANSFER REPORT",
     };
     public string ConnectionLabel { get; private set; } = "";
-    public string ScanColor => ColorFor(0);
-    public string ArchiveColor => ColorFor(1);
-    public string CleanColor => ColorFor(3);
-    public string FinishColor => ColorFor(4);
-    private string ColorFor(int step) => (Running ? snapshot.Phase : lastPhase) >= (MovePhase)step ? "#A9C7FF" : "#71839F";
+    public string ScanColor => ColorFor(MovePhase.Discover);
+    public string ArchiveColor => ColorFor(MovePhase.Archive);
+    public string CleanColor => ColorFor(MovePhase.Cleanup);
+    public string FinishColor => ColorFor(MovePhase.Finish);
+    private string ColorFor(MovePhase step) => (Running ? snapshot.Phase : lastPhase) >= step ? "#A9C7FF" : "#71839F";
 
     public void Start(SamsungFormFactor form = SamsungFormFactor.Unknown, bool copiesOnly = false)
     {
@@ -236,7 +236,7 @@ public sealed class TransferViewModel : Observable
             foreach (var e in entries.Where(e => e.State is EntryState.Pending or EntryState.Failed or
                 EntryState.Unverified or EntryState.RemovalFailed or EntryState.RemovalUnverified))
                 Issues.Add(new(e.File.Name, FriendlyError(e), e.Error ?? "Not attempted after the operation stopped."));
-        bool connection = (result.Session?.Status.StartsWith("Connection lost",
+        bool lostConnection = (result.Session?.Status.StartsWith("Connection lost",
             StringComparison.Ordinal) == true) ||
             (entries?.Any(e => e.Error?.Contains("0x80070141",
                 StringComparison.OrdinalIgnoreCase) == true) == true);
@@ -244,17 +244,17 @@ public sealed class TransferViewModel : Observable
             "0x8007050b", StringComparison.OrdinalIgnoreCase) == true ||
             e.Error?.Contains("0x802a0006", StringComparison.OrdinalIgnoreCase) == true ||
             e.Error?.Contains("Windows USB", StringComparison.OrdinalIgnoreCase) == true) == true;
-        connectionLost = connection;
+        connectionLost = lostConnection;
         Title = result.Outcome switch
         {
             MoveOutcome.Success => "Transfer complete.",
             MoveOutcome.Empty => "Your device is already clear.",
             MoveOutcome.CopyComplete => "Copies verified. Originals kept.",
             MoveOutcome.Cancelled => "Stopped, as requested.",
-            _ => connection ? "Connection lost. Transfer stopped."
+            _ => lostConnection ? "Connection lost. Transfer stopped."
                             : "Finished with errors.",
         };
-        if (connection && usbSessionFailure && result.Outcome != MoveOutcome.Cancelled)
+        if (lostConnection && usbSessionFailure && result.Outcome != MoveOutcome.Cancelled)
             Title = "USB session failed. Transfer stopped.";
         Description = result.Outcome switch {
             MoveOutcome.Success =>
@@ -264,14 +264,14 @@ public sealed class TransferViewModel : Observable
                 "Your files were copied and verified. The originals remain on your device.",
             MoveOutcome.Cancelled =>
                 "The operation is no longer running. Completed work is saved; check any unconfirmed removals.",
-            MoveOutcome.Incomplete when connection => usbSessionFailure
+            MoveOutcome.Incomplete when lostConnection => usbSessionFailure
                 ? "Windows stopped providing USB data. Reconnect the phone to reopen the session. Saved copies are safe; cleanup did not start."
                 : "Unlock your phone and reconnect USB. Verified copies are safe; automatic cleanup did not start.",
             MoveOutcome.Incomplete =>
                 "Some copies failed verification. Automatic cleanup did not start; all originals were kept.",
             MoveOutcome.RescanRequired =>
                 "Scan coverage was incomplete. Automatic cleanup did not start; originals were kept.",
-            MoveOutcome.RemovalUncertain when connection =>
+            MoveOutcome.RemovalUncertain when lostConnection =>
                 "The phone disconnected during cleanup. Some removals may be unconfirmed. Reconnect to rescan and continue; archives remain safe on your PC.",
             _ => "The operation has finished. Check the file results below before trying again.",
         };
