@@ -75,8 +75,8 @@ public partial class App : System.Windows.Application
                     log,
                     $"{DateTimeOffset.Now} {args.Exception}{Environment.NewLine}");
             }
-            catch (Exception fatal) when (
-                fatal is IOException or UnauthorizedAccessException)
+            catch (Exception logFailure) when (
+                logFailure is IOException or UnauthorizedAccessException)
             {
                 // Preserve the original error dialog even when logging is
                 // temporarily unavailable.
@@ -99,8 +99,7 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
-        var connectToDevices = options.ConnectToDevices;
-        if (connectToDevices)
+        if (options.ConnectToDevices)
         {
             instance = new Mutex(initiallyOwned: true,
                 @"Local\CymeDex.SamsungSync", out ownsInstance);
