@@ -14,7 +14,6 @@ using DalvaRo.Core;
 using DalvaRo.Licensing;
 using DalvaRo.Updates;
 using MediaDevice = MediaDevices.MediaDevice;
-using NativeMediaInfo = MediaDevices.MediaFileInfo;
 
 namespace DalvaRo.Desktop;
 /// <summary>Stores and retrieves user preferences.</summary>

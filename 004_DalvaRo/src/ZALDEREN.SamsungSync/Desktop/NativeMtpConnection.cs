@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using DalvaRo.Core;
 using MediaDevices;
 using MediaDevice = MediaDevices.MediaDevice;
-using NativeMediaInfo = MediaDevices.MediaFileInfo;
 
 namespace DalvaRo.Desktop;
 
@@ -85,7 +84,7 @@ public sealed class NativeMtpConnection
     /// <summary>The device's cached thumbnail, or empty when it has none.</summary>
     public Task<byte[]> ThumbnailAsync(string path) => Run(() =>
     {
-        NativeMediaInfo file = device.GetFileInfo(DevicePath(path));
+        MediaFileInfo file = device.GetFileInfo(DevicePath(path));
         try
         {
             using var thumbnail = file.OpenThumbnail();
@@ -102,7 +101,7 @@ public sealed class NativeMtpConnection
     /// <summary>A pull-based stream over the file's WPD content.</summary>
     public Task<Stream> OpenReadAsync(string path) => Run<Stream>(() =>
     {
-        NativeMediaInfo file = device.GetFileInfo(DevicePath(path));
+        MediaFileInfo file = device.GetFileInfo(DevicePath(path));
         return new WpdReadStream(file.OpenRead(), unchecked((long)file.Length), () => { }, NormalizeFailure);
     });
 
@@ -110,7 +109,7 @@ public sealed class NativeMtpConnection
     public Task DeleteFileAsync(string path, string expectedObjectId) => Run(() =>
     {
         var devicePath = DevicePath(path);
-        NativeMediaInfo file = device.GetFileInfo(devicePath);
+        MediaFileInfo file = device.GetFileInfo(devicePath);
         if (file.Id != expectedObjectId || IsFolder(file)) throw new IOException("The device object changed after scanning. Rescan before removing it.");
         device.DeleteFile(devicePath);
         return true;
